@@ -9,7 +9,7 @@ namespace SmartNavigator.Setup
         private const string Categoria = "SmartNavigator";
 
         // Paths do Dravevan.Installer (categoria SmartNavigator)
-        private static readonly string BaseUrl = "https://downloads.example/SmartNavigator/Deploy";
+        private static readonly string BaseUrl = Environment.GetEnvironmentVariable("SMARTNAVIGATOR_BASE_URL") ?? "https://downloads.example/SmartNavigator/Deploy";
         private static readonly string InstallerZipUrl = $"{BaseUrl}/DravevanInstaller.zip";
         private static readonly string InstallerVersionUrl = $"{BaseUrl}/DravevanInstallerVersao.txt";
         private static readonly string InstallerPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "vendor.example", "Dravevan.Installer");
@@ -182,7 +182,7 @@ namespace SmartNavigator.Setup
 
             // Baixa a versão mais recente
             var zipBytes = await client.GetByteArrayAsync(InstallerZipUrl);
-            await File.WriteAllBytesAsync(zipPath, zipBytes);
+            File.WriteAllBytes(zipPath, zipBytes);
 
             // Extrai para um diretório temporário
             AtualizarStatus("Extraindo arquivos...");
