@@ -47,5 +47,14 @@ check "another major.minor downloads the update and starts it" update
 check "offline starts the installed one without a download" offline
 check "failed download still starts the installed one" failed_download
 
+# After the failed download, a broken installed one that can't be started: the window stays and shows why.
+start_fails() {
+    local appdata; appdata=$(mktemp -d)
+    mkdir -p "$appdata/vendor.example/Dravevan.Installer" && echo broken > "$appdata/vendor.example/Dravevan.Installer/Dravevan.Installer.exe"
+    XDG_CONFIG_HOME=$appdata SMARTNAVIGATOR_BASE_URL=http://127.0.0.1:$PORT/SmartNavigator/Deploy xvfb-run -a bash -c \
+        "mono $EXE & pid=\$!; for _ in \$(seq 50); do xwininfo -root -tree | grep -q '\"Erro: Access denied\"' && break; sleep 0.2; done; kill -0 \$pid && xwininfo -root -tree | grep -q '\"Erro: Access denied\"'; r=\$?; kill \$pid; exit \$r"
+}
+check "a broken installed one that can't be started leaves the error on the window" start_fails
+
 echo "$passed passed, $failed failed"
 [ "$failed" -eq 0 ]

@@ -133,8 +133,15 @@ namespace SmartNavigator.Setup
                         Arguments = $"--category={Categoria}",
                         UseShellExecute = true
                     };
-                    Process.Start(psi);
-                    this.Close();
+                    try
+                    {
+                        Process.Start(psi);
+                        this.Close();
+                    }
+                    catch (Exception startEx)
+                    {
+                        AtualizarStatus("Erro: " + startEx.Message);
+                    }
                 }
             }
         }
